@@ -3,7 +3,7 @@
  * a password-protected message in an image saved to an output path, and reading it back, each
  * cancellable.
  */
-using PELock;
+using BeldaTo;
 
 namespace SteganographyOnlineCodec.Client.Services;
 
@@ -11,14 +11,14 @@ public interface ICodecGateway : IDisposable
 {
     Task<LoginResult> LoginAsync(CancellationToken cancellationToken = default);
 
-    Task<PELock.EncodeResult> EncodeAsync(
+    Task<EncodeResult> EncodeAsync(
         string inputImagePath,
         string message,
         string password,
         string outputImagePath,
         CancellationToken cancellationToken = default);
 
-    Task<PELock.DecodeResult> DecodeAsync(
+    Task<DecodeResult> DecodeAsync(
         string inputImagePath,
         string password,
         CancellationToken cancellationToken = default);
@@ -27,5 +27,5 @@ public interface ICodecGateway : IDisposable
     /// Replaces the API key used by later calls; it returns nothing, so it cannot report whether
     /// the key is accepted.
     /// </summary>
-    void SetApiKey(string apiKey);
+    void SetApiKey(string? apiKey);
 }

@@ -33,6 +33,12 @@ public partial class SessionState : ObservableObject
     [ObservableProperty]
     private LimitsInfo? _limits;
 
+    /// <summary>
+    /// The credits bar shows only for a registered licence that reports a count and a total above
+    /// zero.
+    /// </summary>
+    public bool ShowCreditBar => IsRegistered && UsagesCount is not null && UsagesTotal is > 0;
+
     public string CreditsCaption
     {
         get
@@ -173,9 +179,9 @@ public partial class MediaFileItem : ObservableObject
     private bool _isDone;
 
     /// <summary>
-    /// Preparing, uploading and server-side working all count as one busy state.
+    /// Reading, uploading and saving all count as one busy state.
     /// </summary>
-    public bool IsUploading => Phase is WorkPhase.Preparing or WorkPhase.Uploading or WorkPhase.Working;
+    public bool IsUploading => Phase is WorkPhase.Reading or WorkPhase.Uploading or WorkPhase.Saving;
 
     partial void OnPhaseChanged(WorkPhase value)
     {

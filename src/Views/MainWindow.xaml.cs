@@ -29,6 +29,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The window has no markup: the layout is built in code. The provider answers no service, so
+    /// the localized texts of the file rows become bindings to the language service.
+    /// </summary>
+    private void InitializeComponent() => BuildLayout(new NoServices(), this);
+
+    private sealed class NoServices : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => null;
+    }
+
+    /// <summary>
     /// The paths are discarded when DataContext is not a MainViewModel.
     /// </summary>
     public void AcceptEncodeDrop(System.Collections.Generic.IEnumerable<string> paths)

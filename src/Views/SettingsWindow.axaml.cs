@@ -5,7 +5,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using SteganographyOnlineCodec.Client.Localization;
 using SteganographyOnlineCodec.Client.Markup;
 using SteganographyOnlineCodec.Client.ViewModels;
 
