@@ -24,7 +24,11 @@ public sealed class SteganographyOnlineCodec : IDisposable
     private const int TagSize = 16;
     private const int Rounds = 100_000;
     private static readonly byte[] Magic = "STG1"u8.ToArray();
-    private static readonly int HeaderSize = Magic.Length + SaltSize + NonceSize + TagSize + sizeof(int);
+    // Header layout: magic, salt, nonce, tag, then the ciphertext length.
+    private static readonly int SaltOffset = Magic.Length;
+    private static readonly int NonceOffset = SaltOffset + SaltSize;
+    private static readonly int TagOffset = NonceOffset + NonceSize;
+    private static readonly int HeaderSize = TagOffset + TagSize + sizeof(int);
 
     // Demo limits of the guest mode: 16 password characters, 256 message characters, 2 MiB a file.
     private static readonly LimitsInfo DemoLimits = new() { MaxPasswordLen = 16, MaxMessageLen = 256, MaxFileSize = 2 * 1024 * 1024 };
@@ -92,9 +96,9 @@ public sealed class SteganographyOnlineCodec : IDisposable
             if (!header.AsSpan(0, Magic.Length).SequenceEqual(Magic) || length < 0 || length > capacity - HeaderSize)
                 throw Fail(6, "The image holds no hidden message.");
 
-            var salt = header.AsSpan(Magic.Length, SaltSize);
-            var nonce = header.AsSpan(Magic.Length + SaltSize, NonceSize);
-            var tag = header.AsSpan(Magic.Length + SaltSize + NonceSize, TagSize);
+            var salt = header.AsSpan(SaltOffset, SaltSize);
+            var nonce = header.AsSpan(NonceOffset, NonceSize);
+            var tag = header.AsSpan(TagOffset, TagSize);
             var cipher = Extract(pixels, HeaderSize, length);
             var plain = new byte[length];
             cancellationToken.ThrowIfCancellationRequested();
@@ -141,13 +145,13 @@ public sealed class SteganographyOnlineCodec : IDisposable
         var plain = Encoding.UTF8.GetBytes(message);
         var payload = new byte[HeaderSize + plain.Length];
         Magic.CopyTo(payload, 0);
-        var salt = payload.AsSpan(Magic.Length, SaltSize);
-        var nonce = payload.AsSpan(Magic.Length + SaltSize, NonceSize);
+        var salt = payload.AsSpan(SaltOffset, SaltSize);
+        var nonce = payload.AsSpan(NonceOffset, NonceSize);
         RandomNumberGenerator.Fill(salt);
         RandomNumberGenerator.Fill(nonce);
         BinaryPrimitives.WriteInt32BigEndian(payload.AsSpan(HeaderSize - sizeof(int)), plain.Length);
         using var aes = new AesGcm(DeriveKey(password, salt), TagSize);
-        aes.Encrypt(nonce, plain, payload.AsSpan(HeaderSize), payload.AsSpan(Magic.Length + SaltSize + NonceSize, TagSize));
+        aes.Encrypt(nonce, plain, payload.AsSpan(HeaderSize), payload.AsSpan(TagOffset, TagSize));
         return payload;
     }
 
