@@ -59,12 +59,12 @@ public sealed class SteganographyOnlineCodec : IDisposable
 
             var (info, pixels) = ReadImage(inputImagePath);
             var payload = Seal(message, password);
-            if (payload.Length * 8L > (long)info.Width * info.Height * 3) throw Fail(2, "The message does not fit in the image.");
+            if (payload.Length > Capacity(pixels)) throw Fail(2, "The message does not fit in the image.");
             cancellationToken.ThrowIfCancellationRequested();
 
             for (var bit = 0; bit < payload.Length * 8; bit++)
             {
-                var index = bit / 3 * 4 + bit % 3;
+                var index = ChannelIndex(bit);
                 var value = (payload[bit / 8] >> (7 - bit % 8)) & 1;
                 pixels[index] = (byte)((pixels[index] & 0xFE) | value);
             }
@@ -88,7 +88,7 @@ public sealed class SteganographyOnlineCodec : IDisposable
         {
             CheckRequest(inputImagePath, password);
             var (_, pixels) = ReadImage(inputImagePath);
-            var capacity = pixels.Length / 4 * 3 / 8;
+            var capacity = Capacity(pixels);
             if (capacity < HeaderSize) throw Fail(6, "The image holds no hidden message.");
 
             var header = Extract(pixels, 0, HeaderSize);
@@ -158,6 +158,12 @@ public sealed class SteganographyOnlineCodec : IDisposable
     private static byte[] DeriveKey(string password, ReadOnlySpan<byte> salt)
         => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, Rounds, HashAlgorithmName.SHA256, 32);
 
+    // How many payload bytes the image holds: three bits a pixel, one in each of R, G and B.
+    private static int Capacity(byte[] pixels) => pixels.Length / 4 * 3 / 8;
+
+    // The RGBA byte that carries payload bit number bit: R, G, B of each pixel in turn, A skipped.
+    private static int ChannelIndex(int bit) => bit / 3 * 4 + bit % 3;
+
     // Reads count bytes starting at byte offset from the lowest bits of R, G and B, in pixel order.
     private static byte[] Extract(byte[] pixels, int offset, int count)
     {
@@ -165,7 +171,7 @@ public sealed class SteganographyOnlineCodec : IDisposable
         for (var i = 0; i < count * 8; i++)
         {
             var bit = offset * 8 + i;
-            bytes[i / 8] |= (byte)((pixels[bit / 3 * 4 + bit % 3] & 1) << (7 - i % 8));
+            bytes[i / 8] |= (byte)((pixels[ChannelIndex(bit)] & 1) << (7 - i % 8));
         }
 
         return bytes;
