@@ -1,8 +1,8 @@
 /*
- * Resolves a localization key in XAML against LocalizationService.Shared at load time. With an
- * Avalonia property target, it returns the current text and subscribes to the service so that
- * property is rewritten on every language change. Otherwise it returns a one-way binding to the
- * service indexer.
+ * Resolves a localization key in XAML against LocalizationService.Shared at load time. With a
+ * control's Avalonia property as target, it returns the current text and subscribes to the service
+ * so that property is rewritten on every language change. Otherwise it returns a one-way binding
+ * to the service indexer.
  */
 using System.ComponentModel;
 using Avalonia;
@@ -39,10 +39,10 @@ public sealed class LocExtension : MarkupExtension
             return Key;
         }
 
-        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetObject: AvaloniaObject avalonia, TargetProperty: AvaloniaProperty property })
+        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetObject: Control avalonia, TargetProperty: AvaloniaProperty property })
         {
             // The target property is refreshed whenever the language changes,
-            // until a control target leaves the visual tree.
+            // until the control leaves the visual tree.
             void OnLanguageChanged(object? sender, PropertyChangedEventArgs e)
             {
                 // SetLanguage raises the empty, "Item" and "Item[]" names, so each change rewrites
@@ -60,8 +60,8 @@ public sealed class LocExtension : MarkupExtension
                 => loc.PropertyChanged -= OnLanguageChanged;
 
             loc.PropertyChanged += OnLanguageChanged;
-            // Only controls unsubscribe when they leave the visual tree; other targets stay
-            // subscribed for as long as the service lives.
+            // The control unsubscribes when it leaves the visual tree; other targets take the
+            // binding below instead.
             if (avalonia is Control control)
             {
                 control.DetachedFromVisualTree += OnDetached;
@@ -70,7 +70,8 @@ public sealed class LocExtension : MarkupExtension
             return loc[Key];
         }
 
-        // Fallback when there is no Avalonia property target, e.g. Setter.Value.
+        // Fallback when the target is not a control's Avalonia property, e.g. Setter.Value or an
+        // inline Run, which has no visual tree to leave; the binding does not keep the target alive.
         var binding = new Binding
         {
             Source = loc,

@@ -87,11 +87,11 @@ public sealed class BatchJobService
             {
                 started.TryAdd(job.Id, 0);
                 progress.Report(new WorkUpdate(job.Id, WorkPhase.Reading));
-                token.ThrowIfCancellationRequested();
-                progress.Report(new WorkUpdate(job.Id, WorkPhase.Uploading));
 
                 try
                 {
+                    token.ThrowIfCancellationRequested();
+                    progress.Report(new WorkUpdate(job.Id, WorkPhase.Uploading));
                     var outcome = await work(job, token).ConfigureAwait(false);
                     Interlocked.Increment(ref completed);
                     // The job that used the last credit still counts as completed and is reported
@@ -107,8 +107,8 @@ public sealed class BatchJobService
                 }
                 catch (OperationCanceledException)
                 {
-                    // Covers caller cancellation and also a halt raised by the other worker while
-                    // this request was running.
+                    // Covers caller cancellation and also a halt raised by the other worker just
+                    // before or while this request was running.
                     progress.Report(new WorkUpdate(job.Id, WorkPhase.Cancelled));
                 }
                 catch (SteganographyApiException exception)

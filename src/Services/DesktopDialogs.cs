@@ -163,11 +163,12 @@ public sealed class DesktopDialogs : IUserDialogs
         }
         else if (OperatingSystem.IsMacOS())
         {
-            info = new ProcessStartInfo("open", path);
+            // An argument list, not a string, so a path with spaces stays one argument.
+            info = new ProcessStartInfo("open", [path]);
         }
         else
         {
-            info = new ProcessStartInfo("xdg-open", path);
+            info = new ProcessStartInfo("xdg-open", [path]);
         }
 
         Process.Start(info);

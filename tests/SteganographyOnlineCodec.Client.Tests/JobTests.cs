@@ -81,6 +81,31 @@ public class JobTests
         Assert.Equal("Meet at noon", decoded.Message);
     }
 
+    [Fact]
+    public async Task Encode_output_folder_with_spaces_reaches_the_opener_as_one_argument()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        using var box = new Sandbox();
+        var bin = box.Dir("bin");
+        var record = Path.Combine(box.Root, "args");
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{record}.tmp' && mv '{record}.tmp' '{record}'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var folder = box.Dir("my output folder");
+            new DesktopDialogs(() => null!).OpenFolder(folder);
+            for (var i = 0; i < 100 && !File.Exists(record); i++) await Task.Delay(50);
+            Assert.Equal(folder + "\n", File.ReadAllText(record));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
     [AvaloniaFact]
     public async Task Encode_of_one_image_without_the_folder_option_saves_where_the_user_picks()
     {
