@@ -62,10 +62,7 @@ public sealed class LocExtension : MarkupExtension
             loc.PropertyChanged += OnLanguageChanged;
             // The control unsubscribes when it leaves the visual tree; other targets take the
             // binding below instead.
-            if (avalonia is Control control)
-            {
-                control.DetachedFromVisualTree += OnDetached;
-            }
+            avalonia.DetachedFromVisualTree += OnDetached;
 
             return loc[Key];
         }
