@@ -214,7 +214,6 @@ public sealed class LocalizationService : INotifyPropertyChanged
 
         // A malformed file lets the JsonException propagate out of the constructor, while a file
         // containing JSON null becomes an empty table.
-        var dictionary = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>();
-        _catalogs[culture] = dictionary;
+        _catalogs[culture] = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>();
     }
 }

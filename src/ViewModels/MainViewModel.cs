@@ -436,8 +436,7 @@ public partial class MainViewModel : ObservableObject
 
         // The file's text goes through the EncodeMessage setter, so anything beyond the message
         // limit is cut off.
-        var text = await File.ReadAllTextAsync(path);
-        EncodeMessage = text;
+        EncodeMessage = await File.ReadAllTextAsync(path);
     }
 
     [RelayCommand]

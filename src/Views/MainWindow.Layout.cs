@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         var list = Named(names, new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("EncodeFiles"),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildEncodeFileItem(services)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEncodeFileItem(services)),
         }, "EncodeList");
         // Caps the list at 168 pixels; longer lists scroll inside the card instead of pushing the
         // controls below downward.
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         var list = Named(names, new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("DecodeFiles"),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildDecodeFileItem(services)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDecodeFileItem(services)),
         }, "DecodeList");
         // The decode list gets a taller cap of 220 pixels than the encode list's 168.
         content.Children.Add(new ScrollViewer

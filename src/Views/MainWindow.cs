@@ -42,12 +42,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// The paths are discarded when DataContext is not a MainViewModel.
     /// </summary>
-    public void AcceptEncodeDrop(System.Collections.Generic.IEnumerable<string> paths)
+    public void AcceptEncodeDrop(IEnumerable<string> paths)
     {
         (DataContext as MainViewModel)?.AddEncodeFiles(paths);
     }
 
-    public void AcceptDecodeDrop(System.Collections.Generic.IEnumerable<string> paths)
+    public void AcceptDecodeDrop(IEnumerable<string> paths)
     {
         (DataContext as MainViewModel)?.AddDecodeFiles(paths);
     }
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private static System.Collections.Generic.IReadOnlyList<string> ReadPaths(DragEventArgs e)
+    private static IReadOnlyList<string> ReadPaths(DragEventArgs e)
     {
         // Files with no local path are skipped, and a drag with no files returns an empty array
         // instead of null.
