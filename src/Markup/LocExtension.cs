@@ -39,7 +39,7 @@ public sealed class LocExtension : MarkupExtension
             return Key;
         }
 
-        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetObject: Control avalonia, TargetProperty: AvaloniaProperty property })
+        if (serviceProvider.GetService(typeof(IProvideValueTarget)) is IProvideValueTarget { TargetObject: Control control, TargetProperty: AvaloniaProperty property })
         {
             // The target property is refreshed whenever the language changes,
             // until the control leaves the visual tree.
@@ -52,7 +52,7 @@ public sealed class LocExtension : MarkupExtension
                 {
                     // SetCurrentValue changes the value without replacing a binding or local value
                     // already set on the property.
-                    avalonia.SetCurrentValue(property, loc[Key]);
+                    control.SetCurrentValue(property, loc[Key]);
                 }
             }
 
@@ -62,7 +62,7 @@ public sealed class LocExtension : MarkupExtension
             loc.PropertyChanged += OnLanguageChanged;
             // The control unsubscribes when it leaves the visual tree; other targets take the
             // binding below instead.
-            avalonia.DetachedFromVisualTree += OnDetached;
+            control.DetachedFromVisualTree += OnDetached;
 
             return loc[Key];
         }

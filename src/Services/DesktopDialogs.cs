@@ -64,7 +64,7 @@ public sealed class DesktopDialogs : IUserDialogs
             return null;
         }
 
-        var span = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Text("EncodeAction"),
             SuggestedFileName = suggestedName,
@@ -72,7 +72,7 @@ public sealed class DesktopDialogs : IUserDialogs
             FileTypeChoices = [new FilePickerFileType(Text("FileTypePng")) { Patterns = ["*.png"] }],
         });
         // Null when the dialog is cancelled or the chosen item has no local path.
-        return span?.TryGetLocalPath();
+        return file?.TryGetLocalPath();
     }
 
     public async Task<string?> PickTextFileAsync()
@@ -89,14 +89,14 @@ public sealed class DesktopDialogs : IUserDialogs
             return null;
         }
 
-        var span = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = Text("ActionSaveFile"),
             SuggestedFileName = suggestedName,
             DefaultExtension = "txt",
             FileTypeChoices = [new FilePickerFileType(Text("FileTypeText")) { Patterns = ["*.txt"] }],
         });
-        return span?.TryGetLocalPath();
+        return file?.TryGetLocalPath();
     }
 
     public async Task<string?> GetClipboardTextAsync()

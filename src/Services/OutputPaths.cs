@@ -21,19 +21,19 @@ public static class OutputPaths
 
         var dir = Path.GetDirectoryName(candidate) ?? outputFolder;
         var stem = Path.GetFileNameWithoutExtension(candidate);
-        var existing = candidate;
+        var path = candidate;
         var counter = 2;
         // Numbering starts at 2 and repeats until a name is free, giving cat.png, then "cat
         // (2).png", then "cat (3).png"; the caller's set remembers earlier choices even before
         // those files exist on disk.
-        while (reserved.Contains(Norm(existing)) || File.Exists(existing))
+        while (reserved.Contains(Norm(path)) || File.Exists(path))
         {
-            existing = Path.Combine(dir, $"{stem} ({counter}).png");
+            path = Path.Combine(dir, $"{stem} ({counter}).png");
             counter++;
         }
 
-        reserved.Add(Norm(existing));
-        return existing;
+        reserved.Add(Norm(path));
+        return path;
     }
 
     public static bool SamePath(string left, string right)
