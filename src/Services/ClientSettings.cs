@@ -8,7 +8,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace SteganographyOnlineCodec.Client.Services;
 

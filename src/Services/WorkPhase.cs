@@ -1,7 +1,6 @@
 /*
  * Names the phases a queued file's work can be in, from Queued to Cancelled.
  */
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace SteganographyOnlineCodec.Client.Services;
 

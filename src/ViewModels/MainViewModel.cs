@@ -9,7 +9,6 @@
  * text, so a language switch can render them again.
  */
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

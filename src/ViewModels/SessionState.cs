@@ -7,7 +7,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using BeldaTo;
-using SteganographyOnlineCodec;
 using SteganographyOnlineCodec.Client.Services;
 
 namespace SteganographyOnlineCodec.Client.ViewModels;

@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using SteganographyOnlineCodec.Client.ViewModels;
 

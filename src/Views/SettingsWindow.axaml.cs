@@ -4,9 +4,6 @@
  */
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Media;
-using SteganographyOnlineCodec.Client.Markup;
-using SteganographyOnlineCodec.Client.ViewModels;
 
 namespace SteganographyOnlineCodec.Client.Views;
 
